@@ -1,0 +1,8 @@
+namespace SAP.Middleware.Connector
+{
+    internal class XMLIncludeInfo
+    {
+        internal string url;
+        internal int index;
+    }
+}
