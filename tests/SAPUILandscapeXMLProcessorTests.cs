@@ -60,10 +60,11 @@ namespace Connector.Tests
             return SAPUILandscapeXMLProcessor.loadConfig(Prefix, new StringBuilder());
         }
 
-        // name, host, sysNo/service, group, router, codepage, snc qop, snc partner, snc mode, snc no sso, error
+        // name, host, sysNo/service, group, router, codepage, snc qop, snc partner, snc mode, snc no sso, error;
+        // the name's 1024 bytes are followed by as many spare ones, to see what is written past them
         private static unsafe string[] Values(int index, out int result)
         {
-            byte[][] b = { new byte[1024], new byte[1024], new byte[16], new byte[16], new byte[1024], new byte[5],
+            byte[][] b = { new byte[2048], new byte[1024], new byte[16], new byte[16], new byte[1024], new byte[5],
                 new byte[2], new byte[256], new byte[2], new byte[2], new byte[4096] };
             fixed (byte* name = b[0], host = b[1], sysNo = b[2], group = b[3], router = b[4], codepage = b[5],
                 qop = b[6], partner = b[7], mode = b[8], noSSO = b[9], error = b[10])
@@ -82,18 +83,20 @@ namespace Connector.Tests
                 "<Service type=\"SAPGUI\" name=\"Direct\" mode=\"1\" server=\"devhost:3215\" sapcpg=\"1100\"/>" +
                 "<Service type=\"SAPGUI\" name=\"Group\" server=\"PUBLIC\" msid=\"ms-a\" sncop=\"9\" sncname=\"p:CN=QAS\" sncnosso=\"0\"/>" +
                 "<Service type=\"SAPGUI\" name=\"Routed\" server=\"SPACE\" msid=\"ms-a\" routerid=\"r-b\"/>" +
+                "<Service type=\"SAPGUI\" name=\"" + new string('L', 1500) + "\" mode=\"1\" server=\"h:00\"/>" +
                 "</Services>" +
                 "<Messageservers><Messageserver uuid=\"ms-a\" host=\"qashost\" port=\"3601\" routerid=\"r-a\"/></Messageservers>" +
                 "<Routers><Router uuid=\"r-a\" router=\"/H/a/S/3299\"/><Router uuid=\"r-b\" router=\"/H/b/H/\"/></Routers>");
             int result;
 
-            Assert.Equal(new[] { "Direct", "devhost", "15", "", "", "1100", "", "", "", "", "" }, Values(count - 3, out result));
+            Assert.Equal(new[] { "Direct", "devhost", "15", "", "", "1100", "", "", "", "", "" }, Values(count - 4, out result));
             Assert.Equal(0, result);
             Assert.Equal(new[] { "Group", "qashost", "3601", "PUBLIC", "/H/a/S/3299", "", "9", "p:CN=QAS", "1", "0", "" },
-                Values(count - 2, out result));
+                Values(count - 3, out result));
             Assert.Equal(0, result);
-            Assert.Equal("/H/b/H/", Values(count - 1, out result)[4]);
+            Assert.Equal("/H/b/H/", Values(count - 2, out result)[4]);
             Assert.Equal(0, result);
+            Assert.Equal(new string('L', 1023), Values(count - 1, out result)[0]);
         }
 
         [Fact]
@@ -198,7 +201,7 @@ namespace Connector.Tests
             SetOption(Registry.LocalMachine, fallback, "LandscapeFileOnServer", "machine-server.xml");
             SetOption(Registry.CurrentUser, fallback, "CoreLandscapeFileOnServer", "user-core.xml");
 
-            Assert.Equal(new[] { Path.Combine(Path.GetDirectoryName(global), "SAPUILandscape.xml"), global, "machine-server.xml", "user-core.xml" },
+            Assert.Equal(new[] { global, "machine-server.xml", "user-core.xml" },
                 SAPUILandscapeXMLProcessor.getXMLLocation(fallback));
         }
     }

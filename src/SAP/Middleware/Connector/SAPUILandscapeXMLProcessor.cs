@@ -113,11 +113,11 @@ namespace SAP.Middleware.Connector
 
                 if (!string.IsNullOrEmpty(pathConfigFilesLocal) && Directory.Exists(pathConfigFilesLocal))
                 {
-                    if (rootFile == null)
+                    if (rootFile == null && File.Exists(Path.Combine(pathConfigFilesLocal, "SAPUILandscape.xml")))
                     {
                         rootFile = Path.Combine(pathConfigFilesLocal, "SAPUILandscape.xml");
                     }
-                    if (globalFile == null)
+                    if (globalFile == null && File.Exists(Path.Combine(pathConfigFilesLocal, "SAPUILandscapeGlobal.xml")))
                     {
                         globalFile = Path.Combine(pathConfigFilesLocal, "SAPUILandscapeGlobal.xml");
                     }
@@ -226,7 +226,7 @@ namespace SAP.Middleware.Connector
             }
 
             //set name
-            int length = system.Name.Length;
+            int length = Math.Min(system.Name.Length, 1023);
             int i = 0;
             for (; i < length; i++)
             {
@@ -355,6 +355,7 @@ namespace SAP.Middleware.Connector
 
                 foreach (XmlNode child in node.ChildNodes)
                 {
+                    if (child.Attributes == null) continue;
                     include = new XMLIncludeInfo();
                     include.url = child.Attributes["url"].Value;
                     if (child.Attributes["index"] != null)
@@ -410,7 +411,7 @@ namespace SAP.Middleware.Connector
                 XMLSystemInfo systemInfo;
                 foreach (XmlNode child in node.ChildNodes)
                 {
-                    if (child.Attributes["type"].Value.Equals("SAPGUI"))
+                    if (child.Attributes != null && child.Attributes["type"] != null && child.Attributes["type"].Value.Equals("SAPGUI"))
                     {//only record SAPGUI systems
                         systemInfo = new XMLSystemInfo();
                         foreach (XmlAttribute atr in child.Attributes)
@@ -469,6 +470,7 @@ namespace SAP.Middleware.Connector
                 XMLServerInfo serverInfo;
                 foreach (XmlNode child in node.ChildNodes)
                 {
+                    if (child.Attributes == null) continue;
                     serverInfo = new XMLServerInfo();
                     foreach (XmlAttribute atr in child.Attributes)
                     {
@@ -505,6 +507,7 @@ namespace SAP.Middleware.Connector
                 XMLRouterInfo routerInfo;
                 foreach (XmlNode child in node.ChildNodes)
                 {
+                    if (child.Attributes == null) continue;
                     routerInfo = new XMLRouterInfo();
                     foreach (XmlAttribute atr in child.Attributes)
                     {
