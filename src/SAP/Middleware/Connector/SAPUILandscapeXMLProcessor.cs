@@ -226,13 +226,7 @@ namespace SAP.Middleware.Connector
             }
 
             //set name
-            int length = Math.Min(system.Name.Length, 1023);
-            int i = 0;
-            for (; i < length; i++)
-            {
-                name[i] = (byte)system.Name[i];
-            }
-            name[i] = 0;
+            setStringValue(name, 1024, system.Name);
 
 
             if (system.Mode != null && system.Mode.Equals("1"))
