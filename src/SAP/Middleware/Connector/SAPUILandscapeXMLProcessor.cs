@@ -37,7 +37,6 @@ namespace SAP.Middleware.Connector
             string[] xmlLocs = null;
             string rootFile = Environment.GetEnvironmentVariable("SAPLOGON_LSXML_FILE");
             string globalFile;
-            string xmlPath = null;
             string xmlPathOnServer = null;
             string coreXmlPathOnServer = null;
 
