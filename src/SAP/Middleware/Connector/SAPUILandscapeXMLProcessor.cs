@@ -297,7 +297,7 @@ namespace SAP.Middleware.Connector
                 {
                     setStringValue(sncPartnerName, 256, system.SncName);
                 }
-                sncMode[0] = (byte)(system.SncChoice.Equals("0") ? 48 : 49);
+                sncMode[0] = (byte)(system.SncChoice.Equals("0") ? '0' : '1');
                 if (system.SncNoSSO != null)
                 {
                     sncNoSSO[0] = (byte)system.SncNoSSO[0];
